@@ -23,7 +23,7 @@ namespace Bravibex.Forms
         public FormContact(List<Contact> contacts, Contact contact, string path)
         {
             InitializeComponent();
-            this.contact = contact;
+            this.contact = contact ?? new Contact();
             this.contacts = contacts;
             this.path = path;
         }

@@ -348,11 +348,10 @@ namespace Bravibex.IO
                         }
                     }
                 }
-                // TimeSpan.Seconds is only the seconds component, 0 to 59, not the total elapsed
-                // time. The timeout restarts after every dequeued line, so it measures silence,
-                // not total wait time. With the default of 1, it throws after about 2 seconds
-                // without a new line.
-                if ((DateTime.Now - dtm).Seconds > timeout)
+                // The timeout restarts after every dequeued line, so it measures silence, not
+                // total wait time. With the default of 1, it throws after about 1 second without
+                // a new line.
+                if ((DateTime.Now - dtm).TotalSeconds > timeout)
                 {
                     throw new Exception(BasicResource.Str_NoResponse + ": " + response);
                 }
@@ -381,7 +380,7 @@ namespace Bravibex.IO
                         }
                     }
                 }
-                if ((DateTime.Now - dtm).Seconds > timeout)
+                if ((DateTime.Now - dtm).TotalSeconds > timeout)
                 {
                     // Only a wait that includes "#get_data" treats silence as an error. Any other
                     // set of responses times out by returning an empty string.

@@ -326,18 +326,19 @@ namespace Bravibex.Test
 			switch (button)
 			{
 				case TestButton.StartStop: btn = buttonStart; break;
-				case TestButton.Forward: btn = buttonStart; break;
-				case TestButton.Back: btn = buttonStart; break;
-				case TestButton.OK: btn = buttonStart; break;
-				case TestButton.Fail: btn = buttonStart; break;
+				case TestButton.Forward: btn = buttonForward; break;
+				case TestButton.Back: btn = buttonBack; break;
+				case TestButton.OK: btn = buttonOk; break;
+				case TestButton.Fail: btn = buttonFail; break;
 			}
 
 			// Test events may arrive on another thread. The call is re-entered on the UI thread
-			// with the same arguments.
+			// with the same arguments, without waiting: Stop blocks the UI thread until the
+			// step's continuation has restored the buttons.
 			if (btn.InvokeRequired)
 			{
 				ButtonDelegate d = Test_ButtonEvent;
-				btn.Invoke(d, new object[] { button, property, obj });
+				btn.BeginInvoke(d, new object[] { button, property, obj });
 			}
 			else
 			{

@@ -255,7 +255,7 @@ namespace Bravibex.Test
             {
                 _testTokenSource.Cancel();
                 // EnableButtons runs in the continuation, which is part of _testTask, so the
-                // buttons are restored before this loop exits.
+                // button changes are raised before this loop exits.
                 while (!_testTask.IsCompleted) { System.Threading.Thread.Sleep(200); }
             }
         }

@@ -1,0 +1,8 @@
+namespace Bravibex.Classes
+{
+    public enum FirmwareFileType
+    {
+        None,
+        Firmware
+    }
+}
