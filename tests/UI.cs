@@ -51,7 +51,9 @@ namespace Bravibex.Tests
                 {
                     timer.Stop();
                     timer.Dispose();
-                    action(form);
+                    // Posted rather than run in the tick: Mono fires no timers in a modal loop
+                    // that a tick handler opens.
+                    form.BeginInvoke((MethodInvoker)(() => action(form)));
                 }
             };
             timer.Start();
@@ -71,7 +73,7 @@ namespace Bravibex.Tests
                     timer.Stop();
                     timer.Dispose();
                     seen?.Invoke(Get<string>(form, "msgbox_text"));
-                    form.Controls.OfType<Button>().First(x => x.Text == button).PerformClick();
+                    form.BeginInvoke((MethodInvoker)(() => form.Controls.OfType<Button>().First(x => x.Text == button).PerformClick()));
                 }
             };
             timer.Start();

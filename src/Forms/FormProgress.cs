@@ -193,6 +193,9 @@ namespace Bravibex.Forms
         {
             cancel = true;
             buttonCancel.Show();
+            // The handle exists before func starts, so a func that ends at once still closes the
+            // dialog through the UI thread instead of disposing it before it is shown.
+            CreateHandle();
 
             var task = Task.Run(() =>
             {
@@ -214,6 +217,9 @@ namespace Bravibex.Forms
             // dialog shown again until the worker finishes and closes it.
             if (ShowDialog() == DialogResult.Cancel)
             {
+                // Closing destroyed the handle; a new one lets the worker's CloseDialog reach the
+                // second dialog however soon func returns.
+                CreateHandle();
                 cancelTokenSource.Cancel();
                 ShowDialog();
             }
