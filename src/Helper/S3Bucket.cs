@@ -54,7 +54,7 @@ namespace Bravibex.Helper
             {
                 try
                 {
-                    _client.ListObjectsV2(new ListObjectsV2Request { BucketName = _bucketName, MaxKeys = 1 });
+                    _client.ListObjects(new ListObjectsRequest { BucketName = _bucketName, MaxKeys = 1 });
                     return true;
                 }
                 catch
