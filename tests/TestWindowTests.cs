@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -14,12 +16,22 @@ namespace Bravibex.Tests
         private readonly Bravibex.Test.Test test;
         private readonly FormTest form;
         private readonly string savePath = Path.Combine(Path.GetTempPath(), "protocol-" + System.Guid.NewGuid() + ".txt");
+        private readonly string pictures = Path.Combine(Path.GetTempPath(), "pictures-" + System.Guid.NewGuid());
 
         public TestWindowTests()
         {
+            Directory.CreateDirectory(pictures);
+            foreach (string name in new[] { "1.png", "2.png" })
+            {
+                using (Bitmap picture = new Bitmap(4, 4))
+                {
+                    picture.Save(Path.Combine(pictures, name), ImageFormat.Png);
+                }
+            }
+            File.WriteAllText(Path.Combine(pictures, "readme.txt"), "no picture");
             steps = new List<TestStep>
             {
-                new TestStep("Power", "LED on?", "", Program.OperatorCheck, true),
+                new TestStep("Power", "LED on?", pictures, Program.OperatorCheck, true),
                 new TestStep("Display", "Screen on?", "", Program.OperatorCheck, false),
                 new TestStep("Buttons", "Beep?", "", Program.OperatorCheck, true)
             };
@@ -37,6 +49,7 @@ namespace Bravibex.Tests
                 form.Close();
             }
             File.Delete(savePath);
+            Directory.Delete(pictures, true);
         }
 
         private string StepLabel => UI.Get<Label>(form, "labelStep").Text;
@@ -84,6 +97,15 @@ namespace Bravibex.Tests
             UI.Pump(() => steps[0].State == TestState.Running && Button("buttonStart").Text == "Stop");
             UI.Click(form, "buttonStart");
             UI.Pump(() => steps[0].State == TestState.Fail && Button("buttonStart").Text == "Start" && Button("buttonForward").Enabled);
+        }
+
+        [Fact]
+        public void TheStepsPicturesAreAnimated()
+        {
+            Bravibex.Controls.AnimImage animation = UI.Get<Bravibex.Controls.AnimImage>(form, "animImage");
+            Assert.Equal(2, UI.Get<List<Image>>(animation, "_imageList").Count);
+            UI.Click(form, "buttonForward");
+            Assert.Empty(UI.Get<List<Image>>(animation, "_imageList"));
         }
 
         [Fact]
