@@ -124,7 +124,10 @@ namespace Bravibex.Helper
             }
             catch
             {
-                File.Delete(filePath);
+                if (File.Exists(filePath))
+                {
+                    File.Delete(filePath);
+                }
                 return false;
             }
         }

@@ -333,8 +333,8 @@ namespace Bravibex.Test
 			}
 
 			// Test events may arrive on another thread. The call is re-entered on the UI thread
-			// with the same arguments, without waiting: Stop blocks the UI thread until the
-			// step's continuation has restored the buttons.
+			// with the same arguments, without waiting: Stop holds the UI thread until the step's
+			// continuation, which raises these button changes, has ended.
 			if (btn.InvokeRequired)
 			{
 				ButtonDelegate d = Test_ButtonEvent;
