@@ -43,20 +43,7 @@ namespace Bravibex.Tests
         /// </summary>
         public static void OnShown<T>(Action<T> action) where T : Form
         {
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (sender, e) =>
-            {
-                T form = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible);
-                if (form != null)
-                {
-                    timer.Stop();
-                    timer.Dispose();
-                    // Posted rather than run in the tick: Mono fires no timers in a modal loop
-                    // that a tick handler opens.
-                    form.BeginInvoke((MethodInvoker)(() => action(form)));
-                }
-            };
-            timer.Start();
+            OnShown(x => x is T, x => action((T)x));
         }
 
         /// <summary>
@@ -64,16 +51,26 @@ namespace Bravibex.Tests
         /// </summary>
         public static void AnswerMessageBox(string button, Action<string> seen = null)
         {
+            OnShown(x => x.GetType().Name == "MessageBoxForm", form =>
+            {
+                seen?.Invoke(Get<string>(form, "msgbox_text"));
+                form.Controls.OfType<Button>().First(x => x.Text == button).PerformClick();
+            });
+        }
+
+        private static void OnShown(Func<Form, bool> match, Action<Form> action)
+        {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (sender, e) =>
             {
-                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.GetType().Name == "MessageBoxForm");
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && match(x));
                 if (form != null)
                 {
                     timer.Stop();
                     timer.Dispose();
-                    seen?.Invoke(Get<string>(form, "msgbox_text"));
-                    form.BeginInvoke((MethodInvoker)(() => form.Controls.OfType<Button>().First(x => x.Text == button).PerformClick()));
+                    // Posted rather than run in the tick: Mono fires no timers in a modal loop
+                    // that a tick handler opens.
+                    form.BeginInvoke((MethodInvoker)(() => action(form)));
                 }
             };
             timer.Start();
