@@ -34,9 +34,9 @@ namespace Bravibex
             TestState answer = TestState.Running;
             Test.Test.EventHandler ok = () => answer = TestState.OK;
             Test.Test.EventHandler fail = () => answer = TestState.Fail;
-            test.State = TestState.Running;
             test.ButtonOkEvent += ok;
             test.ButtonFailEvent += fail;
+            test.State = TestState.Running;
             while (answer == TestState.Running && !cancellationToken.IsCancellationRequested)
             {
                 Thread.Sleep(50);

@@ -8,8 +8,9 @@
  *     profile <name> [<key> [protected]]
  * A profile's SSID is its name. WlanSetProfile and WlanDeleteProfile write the profiles back to
  * that file; WlanConnect and WlanDisconnect keep the connected SSID in <file>.connected, which
- * the netsh.exe stand-in beside this file prints. WlanScan and WlanConnect call the registered
- * notification callback before they return.
+ * the netsh.exe stand-in beside this file prints. Each WlanOpenHandle gives a handle of its own,
+ * which keeps the callback registered on it; WlanScan and WlanConnect call the callback of the
+ * handle they are given before they return.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -117,8 +118,7 @@ struct profile { char name[NAME_LENGTH]; char key[64]; int protected_key; };
 static struct network networks[MAX_ENTRIES];
 static struct profile profiles[MAX_ENTRIES];
 static int network_count, profile_count;
-static WLAN_NOTIFICATION_CALLBACK callback;
-static void *callback_context;
+struct client { WLAN_NOTIFICATION_CALLBACK callback; void *context; };
 static const GUID interface_guid = { 0x5374616e, 0x6420, 0x696e, { 'W', 'L', 'A', 'N', 's', 't', 'u', 'b' } };
 
 static const char *data_file(void)
@@ -235,11 +235,11 @@ static int xml_name(const WCHAR *xml, char *out, size_t size)
     return 1;
 }
 
-static void notify(uint32_t code)
+static void notify(struct client *client, uint32_t code)
 {
     WLAN_NOTIFICATION_DATA data = { SOURCE_ACM, code, interface_guid, 0, NULL };
-    if (callback)
-        callback(&data, callback_context);
+    if (client && client->callback)
+        client->callback(&data, client->context);
 }
 
 uint32_t WlanOpenHandle(uint32_t client_version, void *reserved, uint32_t *negotiated_version, void **handle)
@@ -248,15 +248,14 @@ uint32_t WlanOpenHandle(uint32_t client_version, void *reserved, uint32_t *negot
     (void)reserved;
     load();
     *negotiated_version = 2;
-    *handle = (void *)&interface_guid;
+    *handle = calloc(1, sizeof(struct client));
     return ERROR_SUCCESS;
 }
 
 uint32_t WlanCloseHandle(void *handle, void *reserved)
 {
-    (void)handle;
     (void)reserved;
-    callback = NULL;
+    free(handle);
     return ERROR_SUCCESS;
 }
 
@@ -280,24 +279,25 @@ uint32_t WlanEnumInterfaces(void *handle, void *reserved, WLAN_INTERFACE_INFO_LI
 uint32_t WlanRegisterNotification(void *handle, uint32_t source, int32_t ignore_duplicate, WLAN_NOTIFICATION_CALLBACK function,
                                   void *context, void *reserved, uint32_t previous_source)
 {
-    (void)handle;
+    struct client *client = handle;
     (void)ignore_duplicate;
     (void)reserved;
     (void)previous_source;
-    callback = source == 0 ? NULL : function;
-    callback_context = context;
+    if (!client)
+        return ERROR_INVALID_PARAMETER;
+    client->callback = source == 0 ? NULL : function;
+    client->context = context;
     return ERROR_SUCCESS;
 }
 
 int32_t WlanScan(void *handle, const GUID *guid, const DOT11_SSID *ssid, const void *ie_data, void *reserved)
 {
-    (void)handle;
     (void)guid;
     (void)ssid;
     (void)ie_data;
     (void)reserved;
     load();
-    notify(ACM_SCAN_COMPLETE);
+    notify(handle, ACM_SCAN_COMPLETE);
     return ERROR_SUCCESS;
 }
 
@@ -446,7 +446,6 @@ int32_t WlanDeleteProfile(void *handle, const GUID *guid, const WCHAR *name, voi
 uint32_t WlanConnect(void *handle, const GUID *guid, const WLAN_CONNECTION_PARAMETERS *parameters, void *reserved)
 {
     char name[NAME_LENGTH] = "";
-    (void)handle;
     (void)guid;
     (void)reserved;
     if (!parameters)
@@ -455,15 +454,15 @@ uint32_t WlanConnect(void *handle, const GUID *guid, const WLAN_CONNECTION_PARAM
         xml_name(parameters->strProfile, name, sizeof name);
     else
         narrow(parameters->strProfile, name, sizeof name);
-    notify(ACM_CONNECTION_START);
+    notify(handle, ACM_CONNECTION_START);
     if ((parameters->wlanConnectionMode == 1 || find_profile(name) >= 0) && find_network(name) >= 0)
     {
         set_connected(name);
-        notify(ACM_CONNECTION_COMPLETE);
+        notify(handle, ACM_CONNECTION_COMPLETE);
     }
     else
     {
-        notify(ACM_CONNECTION_ATTEMPT_FAIL);
+        notify(handle, ACM_CONNECTION_ATTEMPT_FAIL);
     }
     return ERROR_SUCCESS;
 }
