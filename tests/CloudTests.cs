@@ -48,6 +48,10 @@ namespace Bravibex.Tests
             Assert.Equal(new List<string> { "Production", "Service" }, idp.Tokens.Roles);
             Assert.Contains("\"alg\":\"HS256\"", idp.Tokens.AccessTokenHeader);
             Assert.Contains("\"iss\":\"" + server.Url + "\"", idp.Tokens.AccessTokenBody);
+            // This user's name puts base64url's '_' into the token body.
+            IdentityProvider zoe = new IdentityProvider(server.Url, "zoë", "zoe-password", config);
+            Assert.True(zoe.GetTokens());
+            Assert.Equal(new List<string> { "Production" }, zoe.Tokens.Roles);
         }
 
         [Fact]

@@ -56,6 +56,10 @@ namespace Bravibex.Tests
             Assert.True(app.IsServerAvailable);
             server.Dispose();
             Assert.False(app.IsServerAvailable);
+            string report = null;
+            UI.AnswerMessageBox("OK", text => report = text);
+            app.DownloadNewVersion();
+            Assert.Equal("Server is not available.", report);
         }
 
         [Fact]

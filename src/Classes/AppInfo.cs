@@ -455,7 +455,7 @@ namespace Bravibex.Classes
 
         public void DownloadNewVersion()
         {
-            if (NewVersionAvailable == true && IsServerAvailable)
+            if (IsServerAvailable && NewVersionAvailable == true)
             {
                 try
                 {

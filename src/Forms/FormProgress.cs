@@ -225,6 +225,8 @@ namespace Bravibex.Forms
             }
 
 
+            // The worker closes the dialog from its finally block, so it may not have ended yet.
+            ((IAsyncResult)task).AsyncWaitHandle.WaitOne();
             if (task.IsFaulted)
             {
                 // A fault from func is rethrown on the calling thread after the dialog closes.

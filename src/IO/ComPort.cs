@@ -602,9 +602,9 @@ namespace Bravibex.IO
 
             string GetPort(string deviceName)
             {
-                // The port is taken from between the first "(" and the last ")" of the name. For
+                // The port is taken from between the last "(" and the last ")" of the name. For
                 // example, "USB Serial (COM3)" gives "COM3".
-                int iStart = deviceName.IndexOf("(") + 1;
+                int iStart = deviceName.LastIndexOf("(") + 1;
                 int iEnd = deviceName.LastIndexOf(")");
                 return deviceName.Substring(iStart, iEnd - iStart);
             }

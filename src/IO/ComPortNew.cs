@@ -260,7 +260,7 @@ namespace Bravibex.IO
         {
             string GetPort(string deviceName)
             {
-                int start = deviceName.IndexOf("(") + 1;
+                int start = deviceName.LastIndexOf("(") + 1;
                 int end = deviceName.LastIndexOf(")");
                 return deviceName.Substring(start, end - start);
             }

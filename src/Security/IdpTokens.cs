@@ -76,7 +76,7 @@ namespace Bravibex.Security
                     string[] tokenParts = AccessToken.Split('.');
                     if (tokenParts.Length == 3)
                     {
-                        var tokenHeaderBase64 = tokenParts[0]; // Segment1
+                        var tokenHeaderBase64 = tokenParts[0].Replace('-', '+').Replace('_', '/'); // Segment1
 
                         tokenHeaderBase64 = tokenHeaderBase64 + new string('=', (4 - tokenHeaderBase64.Length % 4) % 4);
 
@@ -103,7 +103,7 @@ namespace Bravibex.Security
                     string[] tokenParts = AccessToken.Split('.');
                     if (tokenParts.Length == 3)
                     {
-                        var tokenBodyBase64 = tokenParts[1]; // Segment2
+                        var tokenBodyBase64 = tokenParts[1].Replace('-', '+').Replace('_', '/'); // Segment2
 
                         tokenBodyBase64 = tokenBodyBase64 + new string('=', (4 - tokenBodyBase64.Length % 4) % 4);
 
