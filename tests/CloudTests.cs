@@ -55,6 +55,14 @@ namespace Bravibex.Tests
         }
 
         [Fact]
+        public void ASingleRoleWrittenAsPlainTextIsRead()
+        {
+            string body = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"sub\":\"operator\",\"role\":\"Production\"}"));
+            IdpTokens tokens = new IdpTokens("", "e30." + body.TrimEnd('=') + ".c2ln", "3600", "Bearer", "", "");
+            Assert.Equal(new List<string> { "Production" }, tokens.Roles);
+        }
+
+        [Fact]
         public void SignInWithAWrongPasswordFails()
         {
             Serve();

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using Bravibex.Classes;
 using Bravibex.Security;
@@ -23,6 +25,15 @@ namespace Bravibex.Tests
             AES256.EncryptFile(plain, cipher, "pw");
             AES256.DecryptFile(cipher, back, "pw");
             Assert.Equal("file content", File.ReadAllText(back));
+        }
+
+        [Fact]
+        public void Aes256FailsInsteadOfGivingZeros()
+        {
+            byte[] encrypted = AES256.EncryptBytes(Encoding.UTF8.GetBytes("device secret"), "pw");
+            Assert.ThrowsAny<CryptographicException>(() => AES256.DecryptBytes(encrypted.Take(encrypted.Length - 1).ToArray(), "pw"));
+            Assert.ThrowsAny<CryptographicException>(() => AES256.DecryptString(System.Convert.ToBase64String(encrypted), "wrong"));
+            Assert.ThrowsAny<System.ArgumentException>(() => AES256.EncryptBytes(new byte[] { 1, 2 }, "pw", new byte[4], 1000));
         }
 
         [Fact]

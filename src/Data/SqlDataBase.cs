@@ -102,12 +102,15 @@ namespace Bravibex.Data
 			while (sqlDataReader.Read())
 			{
 				List<Data> dataList = new List<Data>();
-				foreach (KeyValuePair<string, Type> columns in tableColumns)
+				// The list index is the column ordinal; two columns of the same name and type, as
+				// from a join, keep their own values.
+				for (int column = 0; column < tableColumns.Count; column++)
 				{
+					KeyValuePair<string, Type> columns = tableColumns[column];
 					// NULL columns are left out of the row's list, so the matching field keeps its
 					// default value when mapped to a class.
-					if (!sqlDataReader.IsDBNull(tableColumns.IndexOf(columns)))
-						dataList.Add(new Data(columns.Key, columns.Value, sqlDataReader.GetValue(tableColumns.IndexOf(columns))));
+					if (!sqlDataReader.IsDBNull(column))
+						dataList.Add(new Data(columns.Key, columns.Value, sqlDataReader.GetValue(column)));
 				}
 				dataListList.Add(dataList);
 			}

@@ -12,6 +12,7 @@ namespace Bravibex.Net
 {
     public class HttpClient
     {
+        private static readonly object securitySettingsLock = new object();
         private RestClient client;
 
         public HttpClient(string url)
@@ -207,21 +208,25 @@ namespace Bravibex.Net
 
         public static IRestResponse SendRequest(RestClient client, RestRequest request)
         {
-            SecurityProtocolType oldSecurityLevel = ServicePointManager.SecurityProtocol;
+            // The process-wide settings are changed and restored by one request at a time.
+            lock (securitySettingsLock)
+            {
+                SecurityProtocolType oldSecurityLevel = ServicePointManager.SecurityProtocol;
             
-            // Erzwingen von Kommunikationen von höherwertigen Protokollversionen
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                // Erzwingen von Kommunikationen von höherwertigen Protokollversionen
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             
-            ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(CallbackValidateCertificate);
+                ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(CallbackValidateCertificate);
 
-            RequestEvent(client, request);
-            IRestResponse response = client.Execute(request);
-            ResponseEvent(response);
+                RequestEvent(client, request);
+                IRestResponse response = client.Execute(request);
+                ResponseEvent(response);
 
-            ServicePointManager.SecurityProtocol = oldSecurityLevel;
-            ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(CallbackValidateCertificate);
+                ServicePointManager.SecurityProtocol = oldSecurityLevel;
+                ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(CallbackValidateCertificate);
 
-            return response;
+                return response;
+            }
         }
         #endregion
 

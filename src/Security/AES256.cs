@@ -55,6 +55,7 @@ namespace Bravibex.Security
 
 					AES.Key = key.GetBytes(AES.KeySize / 8);
 					AES.IV = key.GetBytes(AES.BlockSize / 8);
+					key.Dispose();
 
 					AES.Mode = System.Security.Cryptography.CipherMode.CBC;
 
@@ -83,6 +84,7 @@ namespace Bravibex.Security
 
 					AES.Key = key.GetBytes(AES.KeySize / 8);
 					AES.IV = key.GetBytes(AES.BlockSize / 8);
+					key.Dispose();
 
 					AES.Mode = CipherMode.CBC;
 
@@ -161,7 +163,8 @@ namespace Bravibex.Security
 			}
 			catch
 			{ 
-				return new byte[bytesToBeEncrypted.Length];
+				// A failure is passed on; zeros in place of the ciphertext would pass for data.
+				throw;
 			}
 		}
 
@@ -181,7 +184,8 @@ namespace Bravibex.Security
 			}
 			catch
 			{ 
-				return new byte[bytesToBeDecrypted.Length];
+				// A wrong password or broken data is passed on, never written out as zeros.
+				throw;
 			}
 		}
 		//string methods

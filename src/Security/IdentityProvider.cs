@@ -231,7 +231,7 @@ namespace Bravibex.Security
 			{
 				try
 				{
-					return TokenToIdpToken(JsonConvert.DeserializeObject<Token>(resp.Content.ToString()));
+					return TokenToIdpToken(JsonConvert.DeserializeObject<Token>(resp.Content.ToString()), client);
 				}
 				catch
 				{
@@ -319,7 +319,7 @@ namespace Bravibex.Security
 			{
 				try
 				{
-					return TokenToIdpToken(JsonConvert.DeserializeObject<Token>(resp.Content.ToString()));
+					return TokenToIdpToken(JsonConvert.DeserializeObject<Token>(resp.Content.ToString()), client);
 				}
 				catch(Exception)
 				{
@@ -352,9 +352,9 @@ namespace Bravibex.Security
 
 			return nonce;
 		}
-		private static IdpTokens TokenToIdpToken(Token token)
+		private static IdpTokens TokenToIdpToken(Token token, RestClient client)
 		{
-			return new IdpTokens(token.Id_token, token.Access_token, token.Expires_in, token.Token_type, token.Refresh_token, token.Scope);
+			return new IdpTokens(token.Id_token, token.Access_token, token.Expires_in, token.Token_type, token.Refresh_token, token.Scope, client.BaseUrl.ToString());
 		}
 
 		private System.Timers.Timer _timer;

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using RestSharp;
 using RestSharp.Authenticators;
 using System;
@@ -18,6 +19,8 @@ namespace Bravibex.Security
 
         private DateTime _creationTime;
         private int _validityTime;
+        // The identity provider that issued the tokens; IsValid asks it.
+        private string _url;
 
         public IdpTokens()
         {
@@ -36,7 +39,8 @@ namespace Bravibex.Security
             string expiresIn,
             string tokenType,
             string refreschToken,
-            string scope
+            string scope,
+            string url = ""
         )
         {
             IdToken = idToken;
@@ -44,6 +48,7 @@ namespace Bravibex.Security
             TokenType = tokenType;
             RefreshToken = refreschToken;
             Scope = scope;
+            _url = url;
 
             _creationTime = DateTime.Now;
             int.TryParse(expiresIn, out _validityTime);
@@ -155,9 +160,10 @@ namespace Bravibex.Security
                     try
                     {
                         dynamic parsed = JsonConvert.DeserializeObject<dynamic>(AccessTokenBody);
-                        string iss = parsed.iss;
 
-                        var client = new RestClient(iss);
+                        // Asked at the provider that issued the tokens, never at the issuer that
+                        // the unverified token body names.
+                        var client = new RestClient(_url);
                         var request = new RestRequest("connect/introspect", Method.POST);
                         request.AddParameter("token", AccessToken, ParameterType.GetOrPost);
                         client.Authenticator = new HttpBasicAuthenticator("introspection", "<INTROSPECTION_SECRET>");
@@ -191,9 +197,17 @@ namespace Bravibex.Security
                     {
                         dynamic parsed = JsonConvert.DeserializeObject<dynamic>(AccessTokenBody);
 
-                        foreach (dynamic r in parsed.role)
+                        // A single role may be written as a plain string instead of an array.
+                        if (parsed.role is JValue)
                         {
-                            ret.Add(r.Value);
+                            ret.Add((string)parsed.role);
+                        }
+                        else
+                        {
+                            foreach (dynamic r in parsed.role)
+                            {
+                                ret.Add(r.Value);
+                            }
                         }
                     }
                     catch
