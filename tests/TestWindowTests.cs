@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Bravibex.Classes;
 using Bravibex.Test;
@@ -106,6 +107,53 @@ namespace Bravibex.Tests
             Assert.Equal(2, UI.Get<List<Image>>(animation, "_imageList").Count);
             UI.Click(form, "buttonForward");
             Assert.Empty(UI.Get<List<Image>>(animation, "_imageList"));
+        }
+
+        [Fact]
+        public void TheAnimationSurvivesAnEarlyStartIndexAndFewerFrames()
+        {
+            Bravibex.Controls.AnimImage animation = new Bravibex.Controls.AnimImage { StartIndex = 1 };
+            string[] frames = Directory.GetFiles(pictures, "*.png");
+            foreach (string frame in frames)
+            {
+                animation.AddImage(frame);
+            }
+            MethodInfo tick = typeof(Bravibex.Controls.AnimImage).GetMethod("Timer_Tick", BindingFlags.Instance | BindingFlags.NonPublic);
+            animation.StartAnim();
+            for (int i = 0; i < 3; i++)
+            {
+                tick.Invoke(animation, new object[] { null, System.EventArgs.Empty });
+            }
+            animation.ClearImageList();
+            animation.AddImage(frames[0]);
+            tick.Invoke(animation, new object[] { null, System.EventArgs.Empty });
+            animation.StopAnim();
+            animation.Dispose();
+        }
+
+        [Fact]
+        public void AStepThatThrowsOrIsStartedTwiceEndsAsFailed()
+        {
+            TestStep broken = new TestStep("Broken", "", "", (run, cancel) =>
+            {
+                run.State = TestState.Running;
+                throw new System.InvalidOperationException("no answer");
+            }, true);
+            TestStep slow = new TestStep("Slow", "", "", (run, cancel) =>
+            {
+                cancel.WaitHandle.WaitOne();
+                run.State = TestState.Fail;
+            }, true);
+            Bravibex.Test.Test other = new Bravibex.Test.Test(new List<TestStep> { broken, slow }, "", "", "", "", "Bravibex");
+            other.Init();
+            other.ButtonClick(TestButton.StartStop);
+            UI.Pump(() => broken.State == TestState.Fail);
+            Assert.Equal("no answer", broken.Result);
+
+            other.ButtonClick(TestButton.Forward);
+            other.ButtonClick(TestButton.StartStop);
+            other.ButtonClick(TestButton.StartStop);
+            Assert.Equal(TestState.Fail, slow.State);
         }
 
         [Fact]

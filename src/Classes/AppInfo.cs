@@ -428,6 +428,7 @@ namespace Bravibex.Classes
                 }
                 catch (Exception ex)
                 {
+                    _s3Bucket.TransferEvents -= new S3Bucket.TransferEventHandler(this.TransferEvent);
                     MessageBox.Show(ex.Message, BasicResource.Str_Error, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
@@ -449,7 +450,10 @@ namespace Bravibex.Classes
                     _progress.StartProgress(() => { DownloadAllFirmwaresHidenProgress(); });
                     _s3Bucket.TransferEvents -= new S3Bucket.TransferEventHandler(this.TransferEvent);
                 }
-                catch { }
+                catch
+                {
+                    _s3Bucket.TransferEvents -= new S3Bucket.TransferEventHandler(this.TransferEvent);
+                }
             }
         }
 
@@ -466,6 +470,7 @@ namespace Bravibex.Classes
                 }
                 catch (Exception ex)
                 {
+                    _s3Bucket.TransferEvents -= new S3Bucket.TransferEventHandler(this.TransferEvent);
                     MessageBox.Show(ex.Message, BasicResource.Str_Error, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }

@@ -27,6 +27,7 @@ namespace Bravibex.Controls
             if (disposing && components != null)
             {
                 components.Dispose();
+                ClearImageList();
             }
             base.Dispose(disposing);
         }
@@ -57,14 +58,14 @@ namespace Bravibex.Controls
             set
             {
                 // Values past the last frame are clamped to it; with no frames loaded this stores
-                // -1.
+                // 0, the first frame.
                 if (value < _imageList.Count)
                 {
                     _startIndex = value;
                 }
                 else
                 {
-                    _startIndex = _imageList.Count - 1;
+                    _startIndex = Math.Max(_imageList.Count - 1, 0);
                 }
             }
         }
@@ -130,6 +131,7 @@ namespace Bravibex.Controls
             _imageList.Clear();
             // The cleared reference would otherwise point at a disposed image on the next paint.
             _image = null;
+            _index = 0;
             _startIndex = 0;
             _stopIndex = 0;
         }

@@ -15,6 +15,10 @@ namespace Bravibex.Forms
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                cancelTokenSource.Dispose();
+            }
             base.Dispose(disposing);
         }
 

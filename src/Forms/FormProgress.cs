@@ -230,6 +230,7 @@ namespace Bravibex.Forms
             if (task.IsFaulted)
             {
                 // A fault from func is rethrown on the calling thread after the dialog closes.
+                base.Dispose();
                 throw task.Exception.InnerException;
             }
 

@@ -142,6 +142,8 @@ namespace Bravibex.Test
 			}
 			// Formular anzeigen
 			var formResult = formProtocol.ShowDialog();
+			// Save needs only the protocol lines and the template, not the closed form.
+			formProtocol.Dispose();
 			if (formResult == DialogResult.OK)
 			{
 				// Es wird eine Testfahrt durchgeführt => ein Protokoll-Dokument muss generiert werden
@@ -175,6 +177,7 @@ namespace Bravibex.Test
 					// Finish returns false and the form stays open without a new run.
 					_test.Init();
 				}
+				formStepSelector.Dispose();
 			}
 			// A cancelled protocol dialog or a cancelled retry selection also ends here, leaving
 			// the form open.
@@ -314,6 +317,7 @@ namespace Bravibex.Test
 				// The test is re-initialised only when the selection is confirmed.
 				_test.Init();
 			}
+			formStepSelector.Dispose();
 		}
 
 		#endregion

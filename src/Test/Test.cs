@@ -233,8 +233,17 @@ namespace Bravibex.Test
                 // The token is copied into a local so the running step keeps its own token even
                 // after a later Start replaces the source. The continuation restores Forward, Back
                 // and the Start text however the step ends, including on a fault or a
-                // cancellation.
-                _testTask = Task.Run(()=> { _currentTestStep.Test(this, cancelTokem); }).ContinueWith(t => { EnableButtons(); });
+                // cancellation. A fault fails the step with its message as the result; no screen
+                // update is raised here, since Stop may be holding the UI thread.
+                _testTask = Task.Run(()=> { _currentTestStep.Test(this, cancelTokem); }).ContinueWith(t =>
+                {
+                    if (t.IsFaulted)
+                    {
+                        _currentTestStep.State = TestState.Fail;
+                        _currentTestStep.Result = t.Exception.InnerException.Message;
+                    }
+                    EnableButtons();
+                });
 
                 
                 // Navigation is locked while the step runs, which keeps the current step fixed for
@@ -279,9 +288,9 @@ namespace Bravibex.Test
             switch (testButton) 
             {
                 case TestButton.StartStop:
-                    // The button acts as a toggle driven by the current step's State, which the
-                    // step function or the State setter is expected to set to Running.
-                    if (State == TestState.Running)
+                    // The button acts as a toggle: a step that is Running, or whose function has
+                    // not ended yet, is stopped, so a second click never starts a second run.
+                    if (State == TestState.Running || (_testTask != null && !_testTask.IsCompleted))
                     {
                         Stop();
                     }
