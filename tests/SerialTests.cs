@@ -113,6 +113,21 @@ namespace Bravibex.Tests
         }
 
         [Fact]
+        public void ComPortClosesItsPortWhenASendFails()
+        {
+            TestComPort port = new TestComPort(device.Port);
+            Assert.True(port.Connect());
+            SerialPort first = port.Port;
+            UI.AnswerMessageBox("OK");
+            port.SendByte(new byte[1], 0, 2);
+            Assert.False(first.IsOpen);
+            Assert.True(port.Send("again"));
+            port.Receive("OK again\r\n");
+            Assert.Equal("OK again", port.DataLine);
+            port.Disconnect();
+        }
+
+        [Fact]
         public void ComPortWithoutAComPortNameReportsTheDeviceOff()
         {
             TestComPort port = new TestComPort("/tmp/ttyUSB0");

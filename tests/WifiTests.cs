@@ -34,8 +34,9 @@ namespace Bravibex.Tests
         {
             List<string> scans = new List<string>();
             wifi.ScanEvents += e => scans.Add(e.Msg);
+            File.AppendAllText(file, "network Café 40\n");
             WIFI.AccessPoint[] points = wifi.GetAccessPoints();
-            Assert.Equal(new[] { "HomeNet 80", "Office 55", "Guest 30" }, points.Select(x => x.SSID + " " + x.Signal));
+            Assert.Equal(new[] { "HomeNet 80", "Office 55", "Guest 30", "Café 40" }, points.Select(x => x.SSID + " " + x.Signal), StringComparer.Ordinal);
             Assert.Equal(new[] { "Scan succeeded" }, scans);
         }
 
@@ -51,6 +52,7 @@ namespace Bravibex.Tests
         [Fact]
         public void ProfilesAreListedWithTheirXmlAndOnlyOpenKeysAreShown()
         {
+            Assert.Empty(wifi.GetAvailableProfileList(1));
             Assert.Equal(new[] { "HomeNet", "Office" }, wifi.GetAvailableProfileList());
             string xml = wifi.GetXmlProfile("Office");
             Assert.Contains("<name>Office</name>\r\n", xml);

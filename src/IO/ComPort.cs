@@ -283,7 +283,7 @@ namespace Bravibex.IO
                     string[] cmd = command.Split(' ');
 
                     commandList.Clear();
-                    dataLineQueue.Clear();
+                    lock (dataLineQueue) dataLineQueue.Clear();
                     commandList.AddRange(cmd);
                     
                     serialPort.WriteLine(command);
@@ -338,7 +338,9 @@ namespace Bravibex.IO
             {
                 if (dataLineQueue.Count > 0)
                 {
-                    dataLine = dataLineQueue.Dequeue();
+                    // The serial event thread enqueues and Send clears, so the queue is only
+                    // touched under its lock.
+                    lock (dataLineQueue) dataLine = dataLineQueue.Count > 0 ? dataLineQueue.Dequeue() : null;
                     if (dataLine != null)
                     {
                         dtm = DateTime.Now;
@@ -367,7 +369,7 @@ namespace Bravibex.IO
             {
                 if (dataLineQueue.Count > 0)
                 {
-                    dataLine = dataLineQueue.Dequeue();
+                    lock (dataLineQueue) dataLine = dataLineQueue.Count > 0 ? dataLineQueue.Dequeue() : null;
                     if (dataLine != null)
                     {
                         dtm = DateTime.Now;
@@ -406,11 +408,12 @@ namespace Bravibex.IO
         protected void InitPort(string portName, int baudRate)
         {
             // Both handlers are detached before the old port is replaced, so a stale port cannot
-            // raise reads into this object. The old port is not closed here.
+            // raise reads into this object. The old port is closed, so it holds no handle.
             if (this.serialPort != null)
             {
                 this.serialPort.DataReceived -= this.SerialDataReceivedEventHandler;
                 this.serialPort.DataReceived -= this.DataReceived;
+                serialPort.Dispose();
                 serialPort = null;
             }
 
@@ -525,7 +528,7 @@ namespace Bravibex.IO
                     // WaitFor and WaitForOR consume this queue, so every parsed line must be
                     // enqueued here. Send clears it, so lines that arrived before a command never
                     // satisfy a wait for that command.
-                    dataLineQueue.Enqueue(this.dataLine);
+                    lock (dataLineQueue) dataLineQueue.Enqueue(this.dataLine);
                     dataArrayList.Add(this.dataArray);
 
                     if (DataReceivedEventHandler != null)

@@ -148,7 +148,7 @@ namespace Bravibex.IO
             {
                 if (Connect())
                 {
-                    dataReceivedQueue.Clear();
+                    lock (dataReceivedQueue) dataReceivedQueue.Clear();
 
                     serialPort.WriteLine(command);
                     Log(command, LogEventArgs.PortLogInfo.TX);
@@ -221,7 +221,9 @@ namespace Bravibex.IO
             {
                 if (dataReceivedQueue.Count > 0)
                 {
-                    dataLine = dataReceivedQueue.Dequeue();
+                    // DataReceived fills the queue on the serial event thread, so it is only
+                    // touched under its lock.
+                    lock (dataReceivedQueue) dataLine = dataReceivedQueue.Count > 0 ? dataReceivedQueue.Dequeue() : null;
                     if (dataLine != null)
                         if (dataLine.Contains(response))
                             return true;
@@ -243,7 +245,7 @@ namespace Bravibex.IO
             {
                 if (dataReceivedQueue.Count > 0)
                 {
-                    dataLine = dataReceivedQueue.Dequeue();
+                    lock (dataReceivedQueue) dataLine = dataReceivedQueue.Count > 0 ? dataReceivedQueue.Dequeue() : null;
                     if (dataLine != null)
                         if (response.Contains(dataLine) || response.Any(s => dataLine.Contains(s)))
                             return dataLine;
@@ -352,7 +354,7 @@ namespace Bravibex.IO
             if (port != null && port.IsOpen)
             {
                 if (dataReceivedQueue.Count > 200)
-                    dataReceivedQueue.Clear();
+                    lock (dataReceivedQueue) dataReceivedQueue.Clear();
 
                 string tmp = port.ReadExisting();
 
@@ -377,7 +379,7 @@ namespace Bravibex.IO
 
                         for (int i = 0; i < retList.Count(); i++)
                         {
-                            dataReceivedQueue.Enqueue(retList[i]);
+                            lock (dataReceivedQueue) dataReceivedQueue.Enqueue(retList[i]);
 
                             Log(retList[i], LogEventArgs.PortLogInfo.RX);
 

@@ -96,25 +96,35 @@ namespace Bravibex.IO
         /// </summary>
         public void StopLogging(bool save, string path)
         {
-            // Saves only when logging is on, something was logged and saving was asked for. The
-            // duration and stop banner are appended first, so they end the file.
-            if (logStringBuilder.Length > 0 && logEnabeld && save)
+            // Holds the mutex that Log takes, so no other thread appends while the buffer is
+            // written and emptied; Log may take it again on this thread.
+            logMutex.WaitOne();
+            try
             {
-                logTimeSpan = DateTime.Now - logStartTime;
-                // "F" gives two decimals, e.g. 12.3456 becomes "12.35".
-                Log("Total logging time: " + logTimeSpan.TotalSeconds.ToString("F") + " sec", LogInfo.Info);
-                Log("**************** Stop logging *****************", LogInfo.Info);
-
-                // File.Create overwrites any existing file at the path.
-                using (StreamWriter wr = new StreamWriter(System.IO.File.Create(path)))
+                // Saves only when logging is on, something was logged and saving was asked for. The
+                // duration and stop banner are appended first, so they end the file.
+                if (logStringBuilder.Length > 0 && logEnabeld && save)
                 {
-                    wr.Write(logStringBuilder.ToString());
+                    logTimeSpan = DateTime.Now - logStartTime;
+                    // "F" gives two decimals, e.g. 12.3456 becomes "12.35".
+                    Log("Total logging time: " + logTimeSpan.TotalSeconds.ToString("F") + " sec", LogInfo.Info);
+                    Log("**************** Stop logging *****************", LogInfo.Info);
+
+                    // File.Create overwrites any existing file at the path.
+                    using (StreamWriter wr = new StreamWriter(System.IO.File.Create(path)))
+                    {
+                        wr.Write(logStringBuilder.ToString());
+                    }
                 }
+                // Logging is always turned off and the buffer emptied here, whether or not the log was
+                // saved.
+                logEnabeld = false;
+                logStringBuilder.Length = 0;
             }
-            // Logging is always turned off and the buffer emptied here, whether or not the log was
-            // saved.
-            logEnabeld = false;
-            logStringBuilder.Length = 0;
+            finally
+            {
+                logMutex.ReleaseMutex();
+            }
         }
 
         #endregion

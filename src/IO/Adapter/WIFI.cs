@@ -65,7 +65,7 @@ namespace Bravibex.IO.Adapter
         // The profile already exist
         public const int ERROR_ALREADY_EXISTS = 183;
         // The specified profile is invalid because it is not well-formed, or the XML content is invalid.
-        public const int ERROR_BAD_PROFILE = 183;
+        public const int ERROR_BAD_PROFILE = 1206;
         // The specified profile was not found
         public const int ERROR_NOT_FOUND = 1168;
         // The list of Basic Service Set (BSS) entries does not contain any entries that match the specified set of criteria
@@ -460,7 +460,7 @@ namespace Bravibex.IO.Adapter
         private string GetXmlProfile(WLAN_PROFILE_INFO profile, UInt32 interfaceNumber = 0, UInt32 pdwFlags = 0)
         {
             string result = "";
-            if (!GotHandle) return result;
+            if (!GotHandle || InterfaceList.InterfaceInfo == null) return result;
 
             IntPtr pProfileXml = IntPtr.Zero;
             UInt32 pdwGrantedAccess = 0;
@@ -602,6 +602,8 @@ namespace Bravibex.IO.Adapter
             // The wait ends on a completion or failure notification, or after 5 s. If the index
             // was out of range, no scan runs and the full 5 s elapses.
             Task.WaitAny(WaitForScanNotification(), Delay(5000));
+            // Ends the polling task also when the wait timed out.
+            scanFinished = true;
 
             //UnRegister ACM notifications
             RegisterNotification(pClientHandle, WLAN_NOTIFICATION_SOURCE_NONE, pWlanNotification);
@@ -622,6 +624,8 @@ namespace Bravibex.IO.Adapter
             p.Start();
 
             string str = p.StandardOutput.ReadToEnd().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(x => x.Contains("SSID") && !x.Contains("BSSID"));
+            p.WaitForExit();
+            p.Dispose();
             if (str == null) return string.Empty;
 
             // Only the text between the first and second colon is returned, so an SSID containing
@@ -704,8 +708,8 @@ namespace Bravibex.IO.Adapter
             }
 
             // Lists whatever ProfileList holds, so a failed query leaves the names from an earlier
-            // call in the result.
-            foreach (WLAN_PROFILE_INFO profile in ProfileList.ProfileInfo)
+            // call in the result, or none before any query succeeded.
+            foreach (WLAN_PROFILE_INFO profile in ProfileList.ProfileInfo ?? new WLAN_PROFILE_INFO[0])
             {
                 result.Add(profile.strProfileName);
             }
@@ -747,21 +751,20 @@ namespace Bravibex.IO.Adapter
         {
             if (InterfaceList.InterfaceInfo == null) return false;
 
-            // Turns each byte of the name into two hex digits with no separator; "AB" becomes
-            // "4142". It uses the system default ANSI code page, not UTF-8.
-            var profileToHex = BitConverter.ToString(ASCIIEncoding.Default.GetBytes(profile)).Replace("-", "");
+            // Turns each UTF-8 byte of the name into two hex digits with no separator; "AB"
+            // becomes "4142", the bytes of the SSID.
+            var profileToHex = BitConverter.ToString(Encoding.UTF8.GetBytes(profile)).Replace("-", "");
 
-            // The name is inserted without escaping, so it must not contain XML markup characters.
-            // The profile is open, unencrypted and manual-connect, with its SSID equal to the
-            // profile name.
+            // The name is inserted with XML markup characters escaped. The profile is open,
+            // unencrypted and manual-connect, with its SSID equal to the profile name.
             var profileXml =
                 @"<?xml version=""1.0""?>
             <WLANProfile xmlns=""http://www.microsoft.com/networking/WLAN/profile/v1"">
-                <name>" + profile + @"</name>
+                <name>" + System.Security.SecurityElement.Escape(profile) + @"</name>
                 <SSIDConfig>
                     <SSID>
                         <hex>" + profileToHex + @"</hex>
-                        <name>" + profile + @"</name>
+                        <name>" + System.Security.SecurityElement.Escape(profile) + @"</name>
                     </SSID>
                 </SSIDConfig>
                 <connectionType>ESS</connectionType>
@@ -788,9 +791,8 @@ namespace Bravibex.IO.Adapter
 
         public bool DeleteProfile(string profile, UInt32 interfaceNumber = 0)
         {
-            if (!GotHandle) return false;
-            // The index is not range-checked, and this method does not check whether the interface
-            // list is null.
+            if (!GotHandle || InterfaceList.InterfaceInfo == null) return false;
+            // The index is not range-checked.
             if (WlanDeleteProfile(pClientHandle, InterfaceList.InterfaceInfo[interfaceNumber].InterfaceGuid, profile, IntPtr.Zero) == ERROR_SUCCESS)
             {
                 return true;
@@ -817,10 +819,9 @@ namespace Bravibex.IO.Adapter
                     // A length of 32 or more fills the whole buffer, so nothing is cut off.
                     if (network.dot11Ssid.uSSIDLength < DOT11_SSID_MAX_LENGTH)
                     {
-                        // ucSSID always has 32 bytes, padded past the real length, so the decoded
-                        // text is cut to uSSIDLength characters; with a length of 5, only the
-                        // first 5 characters are kept.
-                        ssid = Encoding.UTF8.GetString(network.dot11Ssid.ucSSID).Remove(network.dot11Ssid.uSSIDLength);
+                        // ucSSID always has 32 bytes, padded past the real length, so only the
+                        // first uSSIDLength bytes are decoded; "Café" has 4 characters in 5 bytes.
+                        ssid = Encoding.UTF8.GetString(network.dot11Ssid.ucSSID, 0, network.dot11Ssid.uSSIDLength);
                     }
                     else
                     {
@@ -855,6 +856,9 @@ namespace Bravibex.IO.Adapter
         // - This assign what network to roam to, disconnect happens last so we don't lose network connectivity at the wrong time
         public void Connect(string profile, uint interfaceNumber = 0)
         {
+            // With no interfaces known, nothing is registered or connected.
+            if (InterfaceList.InterfaceInfo == null) return;
+
             // A profile string whose first character is '<' is taken as profile XML and connected
             // as a temporary profile; any other string is taken as the name of a stored profile.
             bool isTemporary = profile.IndexOf('<') == 0; //Temporary profile
@@ -919,18 +923,25 @@ namespace Bravibex.IO.Adapter
             if (InterfaceList.InterfaceInfo.Length > interfaceNumber)
             {
                 // StructToPtr allocates the unmanaged copy of the parameters; the caller owns it.
-                WlanConnect(pClientHandle, InterfaceList.InterfaceInfo[interfaceNumber].InterfaceGuid, StructToPtr(wlanConnPara), IntPtr.Zero);
+                IntPtr pConnectionParameters = StructToPtr(wlanConnPara);
+                WlanConnect(pClientHandle, InterfaceList.InterfaceInfo[interfaceNumber].InterfaceGuid, pConnectionParameters, IntPtr.Zero);
                 // WaitAny returns on the first of notification or timeout, and which one finished
                 // is not checked, so Connect returns after at most about 4 s whatever the outcome.
                 Task.WaitAny(WaitForConnectNotification(), Delay(4000)); //Timeout of 4s
+                Marshal.FreeHGlobal(pConnectionParameters);
+                // Ends the polling task also when the wait timed out.
+                connectFinished = true;
             }
 
             //UnRegister ACM notifications
             RegisterNotification(pClientHandle, WLAN_NOTIFICATION_SOURCE_NONE, pWlanNotification);
+            Marshal.FreeHGlobal(wlanConnPara.pstrProfileName);
         }
 
         public void Disonnect(uint interfaceNumber = 0)
         {
+            // With no interfaces known, nothing is disconnected.
+            if (InterfaceList.InterfaceInfo == null) return;
             // The index is not range-checked; the status is ignored.
             WlanDisconnect(pClientHandle, InterfaceList.InterfaceInfo[interfaceNumber].InterfaceGuid, IntPtr.Zero);
         }
