@@ -145,7 +145,7 @@ namespace Bravibex.Classes
 
         private List<Firmware> GetAllFirmwares()
         {
-            return RemoveEmty(Firmware.GetFirmwaresFromFolder(_localFirmwarePath, _firmwareExtension));
+            return RemoveEmpty(Firmware.GetFirmwaresFromFolder(_localFirmwarePath, _firmwareExtension));
         }
 
         private List<String> GetSetupList()
@@ -238,26 +238,26 @@ namespace Bravibex.Classes
             {
                 String setup = GetNameLatestSetup();
 
-                String logFile = Path.Combine(destPath, setup);
+                String setupFile = Path.Combine(destPath, setup);
 
-                if (File.Exists(logFile) == false)
+                if (File.Exists(setupFile) == false)
                 {
                     if (DownloadFile(setup, destPath, _remoteSetupPath, cancellationToken))
                     {
-                        return logFile;
+                        return setupFile;
                     }
                 }
                 else
                 {
-                    if (new FileInfo(logFile).Length == _fileDetails[setup])
+                    if (new FileInfo(setupFile).Length == _fileDetails[setup])
                     {
-                        return logFile;
+                        return setupFile;
                     }
                     else
                     {
                         if (DownloadFile(setup, destPath, _remoteSetupPath, cancellationToken))
                         {
-                            return logFile;
+                            return setupFile;
                         }
                     }
                 }
@@ -357,31 +357,31 @@ namespace Bravibex.Classes
             _progress.HeadLine = BasicResource.Str_Download + " " + BasicResource.Str_Software;
             _progress.ProgressInfoLine = BasicResource.Str_WaitDownload;
 
-            String logFile = GetNameLatestSetup();
+            String setupFile = GetNameLatestSetup();
 
-            _progress.Progressline = BasicResource.Str_Download + "\r\n" + logFile;
+            _progress.Progressline = BasicResource.Str_Download + "\r\n" + setupFile;
 
-            String setupVersion = logFile.Substring(logFile.LastIndexOf('_') + 1).Replace(_setupExtension, ""); ;
+            String setupVersion = setupFile.Substring(setupFile.LastIndexOf('_') + 1).Replace(_setupExtension, ""); ;
 
             String question = String.Format(BasicResource.Str_NewVersionAvailiable, Application.ProductName, setupVersion);
             question = String.Format(question + "\n{0} {1}?", BasicResource.Str_Download, BasicResource.Str_Software);
 
             if (_progress.ShowMessageBox(question, BasicResource.Str_Information, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
-                String downloadedLog = DownloadSetup(_localFirmwarePath, _progress.CancelToken);
+                String downloadedSetup = DownloadSetup(_localFirmwarePath, _progress.CancelToken);
 
                 if (_progress.CancelToken.IsCancellationRequested)
                 {
                     throw new Exception(BasicResource.Str_Download + " " + BasicResource.Str_Software + " " + BasicResource.Str_Aborted);
                 }
 
-                if (File.Exists(downloadedLog))
+                if (File.Exists(downloadedSetup))
                 {
                     question = String.Format("{0} \n{1}", BasicResource.Str_DownloadFinished, BasicResource.Str_UpdateSoftware);
 
                     if (_progress.ShowMessageBox(question, BasicResource.Str_Information, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     {
-                        System.Diagnostics.Process.Start(downloadedLog);
+                        System.Diagnostics.Process.Start(downloadedSetup);
                         Application.Exit();
                     }
                 }
@@ -393,7 +393,7 @@ namespace Bravibex.Classes
             }
         }
 
-        private List<Firmware> RemoveEmty(List<Firmware> firmwares)
+        private List<Firmware> RemoveEmpty(List<Firmware> firmwares)
         {
             while (firmwares.Any(x => x.FileName == ""))
             {
@@ -513,7 +513,7 @@ namespace Bravibex.Classes
 
             if (addFirmwares.Count > 0)
             {
-                _firmwares = RemoveEmty(Firmware.Combine(_firmwares, addFirmwares));
+                _firmwares = RemoveEmpty(Firmware.Combine(_firmwares, addFirmwares));
 
                 return true;
             }

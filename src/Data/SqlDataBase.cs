@@ -104,13 +104,13 @@ namespace Bravibex.Data
 				List<Data> dataList = new List<Data>();
 				// The list index is the column ordinal; two columns of the same name and type, as
 				// from a join, keep their own values.
-				for (int column = 0; column < tableColumns.Count; column++)
+				for (int ordinal = 0; ordinal < tableColumns.Count; ordinal++)
 				{
-					KeyValuePair<string, Type> columns = tableColumns[column];
+					KeyValuePair<string, Type> column = tableColumns[ordinal];
 					// NULL columns are left out of the row's list, so the matching field keeps its
 					// default value when mapped to a class.
-					if (!sqlDataReader.IsDBNull(column))
-						dataList.Add(new Data(columns.Key, columns.Value, sqlDataReader.GetValue(column)));
+					if (!sqlDataReader.IsDBNull(ordinal))
+						dataList.Add(new Data(column.Key, column.Value, sqlDataReader.GetValue(ordinal)));
 				}
 				dataListList.Add(dataList);
 			}
@@ -126,39 +126,39 @@ namespace Bravibex.Data
 		private void EditDataRow(DataRow dataRow, object data, List<KeyValuePair<string, Type>> tableColumns)
 		{
 			dataRow.BeginEdit();
-			foreach (System.Reflection.FieldInfo propertyDataInfo in data.GetType().GetFields())
+			foreach (System.Reflection.FieldInfo field in data.GetType().GetFields())
 			{
-				foreach (KeyValuePair<string, Type> columns in tableColumns)
+				foreach (KeyValuePair<string, Type> column in tableColumns)
 				{
 					// A column named "ID" is never written, leaving it to the database.
-					if (columns.Key != "ID")
+					if (column.Key != "ID")
 					{
 						// A field matches a column by its Description attribute when present,
 						// otherwise by its exact field name; only public fields are used, not
 						// properties.
-						if ((propertyDataInfo.GetCustomAttribute<DescriptionAttribute>() != null && propertyDataInfo.GetCustomAttribute<DescriptionAttribute>().Description == columns.Key) || (propertyDataInfo.GetCustomAttribute<DescriptionAttribute>() == null && columns.Key == propertyDataInfo.Name))
+						if ((field.GetCustomAttribute<DescriptionAttribute>() != null && field.GetCustomAttribute<DescriptionAttribute>().Description == column.Key) || (field.GetCustomAttribute<DescriptionAttribute>() == null && column.Key == field.Name))
 						{
-							System.Reflection.FieldInfo fieldInfo = data.GetType().GetField(propertyDataInfo.Name, System.Reflection.BindingFlags.Instance |
+							System.Reflection.FieldInfo fieldInfo = data.GetType().GetField(field.Name, System.Reflection.BindingFlags.Instance |
 							System.Reflection.BindingFlags.Public);
-							if (columns.Value == typeof(DateTime))
+							if (column.Value == typeof(DateTime))
 							{
 								// A DateTime field equal to DateTime.MinValue, or whose text fails
 								// to parse, is stored as NULL.
 								DateTime.TryParse(fieldInfo.GetValue(data).ToString(), out DateTime dateTime);
 								if (dateTime == DateTime.MinValue)
 								{
-									dataRow[tableColumns.IndexOf(columns)] = DBNull.Value;
+									dataRow[tableColumns.IndexOf(column)] = DBNull.Value;
 									break;
 								}
 								else
 								{
-									dataRow[tableColumns.IndexOf(columns)] = fieldInfo.GetValue(data);
+									dataRow[tableColumns.IndexOf(column)] = fieldInfo.GetValue(data);
 									break;
 								}
 							}
 							else
 							{
-								dataRow[tableColumns.IndexOf(columns)] = fieldInfo.GetValue(data);
+								dataRow[tableColumns.IndexOf(column)] = fieldInfo.GetValue(data);
 								break;
 							}
 						}
@@ -218,18 +218,18 @@ namespace Bravibex.Data
 			{
 				// T must have a public parameterless constructor, or this throws.
 				T responseElement = (T)typeof(T).GetConstructor(new Type[] { }).Invoke(new object[] { });
-				foreach (System.Reflection.FieldInfo propertiesInfo in responseElement.GetType().GetFields())
+				foreach (System.Reflection.FieldInfo field in responseElement.GetType().GetFields())
 				{
 					foreach (Data data in dataList)
 					{
-						if ((propertiesInfo.GetCustomAttribute<DescriptionAttribute>() != null && propertiesInfo.GetCustomAttribute<DescriptionAttribute>().Description == data.Head) || (propertiesInfo.GetCustomAttribute<DescriptionAttribute>() == null && data.Head == propertiesInfo.Name))
+						if ((field.GetCustomAttribute<DescriptionAttribute>() != null && field.GetCustomAttribute<DescriptionAttribute>().Description == data.Head) || (field.GetCustomAttribute<DescriptionAttribute>() == null && data.Head == field.Name))
 						{
 							// A value is assigned only when the field type equals the column's CLR
 							// type exactly; for example an int field facing a bigint (long) column
 							// stays unset.
-							if (propertiesInfo.FieldType == data.Type)
+							if (field.FieldType == data.Type)
 							{
-								propertiesInfo.SetValue(responseElement, data.Value);
+								field.SetValue(responseElement, data.Value);
 								break;
 							}
 							else
@@ -456,12 +456,12 @@ namespace Bravibex.Data
 		/// <returns>List of table names from the selected database</returns>
 		public static List<string> GetTabelList(string server, string database, int connectionTimeout = 10)
 		{
-			SqlConnectionStringBuilder dataBaseStringProvider = new SqlConnectionStringBuilder();
-			dataBaseStringProvider.DataSource = server;
-			dataBaseStringProvider.IntegratedSecurity = true;
-			dataBaseStringProvider.InitialCatalog = database;
-			dataBaseStringProvider.ConnectTimeout = connectionTimeout;
-			return GetTabelList(dataBaseStringProvider.ConnectionString);
+			SqlConnectionStringBuilder connectionStringBuilder = new SqlConnectionStringBuilder();
+			connectionStringBuilder.DataSource = server;
+			connectionStringBuilder.IntegratedSecurity = true;
+			connectionStringBuilder.InitialCatalog = database;
+			connectionStringBuilder.ConnectTimeout = connectionTimeout;
+			return GetTabelList(connectionStringBuilder.ConnectionString);
 		}
 		#endregion
 	}

@@ -153,10 +153,10 @@ namespace Bravibex.Forms
                 id = ids.Max() + 1;
                 // Range(0, max) covers 0 to max-1, so the maximum itself is never offered as a
                 // gap.
-                var l = Enumerable.Range(0, ids.Max()).Except(ids);
-                if (l.Count() > 0)
+                var freeIds = Enumerable.Range(0, ids.Max()).Except(ids);
+                if (freeIds.Count() > 0)
                 {
-                    id = l.Min();
+                    id = freeIds.Min();
                 }
             }
             else
@@ -288,25 +288,25 @@ namespace Bravibex.Forms
         {
             // Only the contact selected in the ID box receives the edited fields; if none matches,
             // nothing is saved.
-            var contact1 = contacts.Find(x => x.ID.ToString("0000") == (string) comboBoxContactID.Text);
+            var selectedContact = contacts.Find(x => x.ID.ToString("0000") == (string) comboBoxContactID.Text);
 
-            if (contact1 != null)
+            if (selectedContact != null)
             {
-                contact1.Title = comboBoxTitle.Text;
-                contact1.FirstName = comboBoxFirstName.Text;
-                contact1.LastName = comboBoxLastName.Text;
-                contact1.EMail = comboBoxEMail.Text;
-                contact1.PhoneHome = comboBoxPhoneHome.Text;
-                contact1.PhoneBusiness = comboBoxPhoneBusiness.Text;
-                contact1.PhoneMobile = comboBoxPhoneMobile.Text;
-                contact1.Street = comboBoxStreet.Text;
-                contact1.City = comboBoxCity.Text;
-                contact1.State = comboBoxState.Text;
-                contact1.ZIP = comboBoxZIP.Text;
-                contact1.Country = comboBoxCountry.Text;
-                contact1.Notes = RichTextBoxNotes.Text;
+                selectedContact.Title = comboBoxTitle.Text;
+                selectedContact.FirstName = comboBoxFirstName.Text;
+                selectedContact.LastName = comboBoxLastName.Text;
+                selectedContact.EMail = comboBoxEMail.Text;
+                selectedContact.PhoneHome = comboBoxPhoneHome.Text;
+                selectedContact.PhoneBusiness = comboBoxPhoneBusiness.Text;
+                selectedContact.PhoneMobile = comboBoxPhoneMobile.Text;
+                selectedContact.Street = comboBoxStreet.Text;
+                selectedContact.City = comboBoxCity.Text;
+                selectedContact.State = comboBoxState.Text;
+                selectedContact.ZIP = comboBoxZIP.Text;
+                selectedContact.Country = comboBoxCountry.Text;
+                selectedContact.Notes = RichTextBoxNotes.Text;
 
-                Contact.Copy(contact1, contact);
+                Contact.Copy(selectedContact, contact);
                 // A contact with neither first nor last name is marked with ID -1 for the caller.
                 if (contact.FirstName == "" && contact.LastName == "")
                 {

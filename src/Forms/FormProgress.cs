@@ -104,7 +104,7 @@ namespace Bravibex.Forms
             set
             {
                 headline = value;
-                UpdateLables();
+                UpdateLabels();
             }
         }
 
@@ -115,7 +115,7 @@ namespace Bravibex.Forms
             {
                 progressInfoLine = "";
                 progressline = value;
-                UpdateLables();
+                UpdateLabels();
             }
         }
 
@@ -124,7 +124,7 @@ namespace Bravibex.Forms
             set
             {
                 progressInfoLine = value;
-                UpdateLables();
+                UpdateLabels();
             }
         }
 
@@ -138,13 +138,13 @@ namespace Bravibex.Forms
             get { return cancelTokenSource.Token; }
         }
 
-        private void UpdateLables()
+        private void UpdateLabels()
         {
             // Callable from the worker; BeginInvoke returns at once and the labels show the fields
             // as they are when the UI thread runs it.
             if (InvokeRequired)
             {
-                BeginInvoke(new MethodInvoker(UpdateLables));
+                BeginInvoke(new MethodInvoker(UpdateLabels));
                 return;
             }
 

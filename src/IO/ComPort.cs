@@ -180,10 +180,10 @@ namespace Bravibex.IO
                             // again by SearchDeviceName and retries on the first port found.
                             // SearchPorts returns "None" when nothing matches, which fails the
                             // "com" check below.
-                            string portResearch = SearchPorts(SearchDeviceName)[0];
-                            if (portResearch.ToLower().Contains("com"))
+                            string foundPort = SearchPorts(SearchDeviceName)[0];
+                            if (foundPort.ToLower().Contains("com"))
                             {
-                                this.portName = portResearch;
+                                this.portName = foundPort;
                                 try
                                 {
                                     this.InitPort(portName, baudRate);
@@ -479,19 +479,19 @@ namespace Bravibex.IO
                         // partial line, not the total received since connecting.
                         inputCnt = inputReceived.Length;
  
-                        int iPosLastSensor = -1;
+                        int lastLineEnd = -1;
                         // The last CRLF splits the buffer: everything before it is a set of
                         // complete lines to parse, and everything after it stays in inputReceived
                         // as a partial line until a later read completes it. If nothing contains
                         // CRLF yet, nothing is parsed and the text keeps accumulating.
-                        iPosLastSensor = inputReceived.LastIndexOf("\r\n");
-                        if (iPosLastSensor != -1)
+                        lastLineEnd = inputReceived.LastIndexOf("\r\n");
+                        if (lastLineEnd != -1)
                         {
-                            input = inputReceived.Remove(iPosLastSensor);
+                            input = inputReceived.Remove(lastLineEnd);
                             // Plus 2 skips the CRLF itself. For example, with "ab\r\ncd" in the
                             // buffer, the index is 2, so input becomes "ab" and inputReceived
                             // keeps "cd".
-                            inputReceived = inputReceived.Remove(0, iPosLastSensor + 2);
+                            inputReceived = inputReceived.Remove(0, lastLineEnd + 2);
 
                             Parse(input);
                         }

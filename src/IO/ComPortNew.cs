@@ -268,12 +268,12 @@ namespace Bravibex.IO
             }
 
             List<string> retList = new List<string>();
-            string win32 = "SELECT * FROM Win32_PnPEntity WHERE Caption like '%(COM%'";
+            string query = "SELECT * FROM Win32_PnPEntity WHERE Caption like '%(COM%'";
             string port;
             string device = "Name";
 
             ManagementObjectCollection devices;
-            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(win32))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 devices = searcher.Get();
 
             foreach (ManagementBaseObject queryObj in devices)
@@ -356,11 +356,11 @@ namespace Bravibex.IO
                 if (dataReceivedQueue.Count > 200)
                     lock (dataReceivedQueue) dataReceivedQueue.Clear();
 
-                string tmp = port.ReadExisting();
+                string readString = port.ReadExisting();
 
-                if (tmp.Length > 0)
+                if (readString.Length > 0)
                 {
-                    inputReceived += tmp;
+                    inputReceived += readString;
 
                     int index = inputReceived.LastIndexOf("\r\n");
 

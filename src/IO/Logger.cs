@@ -12,7 +12,7 @@ namespace Bravibex.IO
         #region Member variabels
 
         StringBuilder logStringBuilder = new StringBuilder();
-        bool logEnabeld = false;
+        bool logEnabled = false;
         Mutex logMutex = new Mutex();
 
         DateTime logStartTime;
@@ -37,7 +37,7 @@ namespace Bravibex.IO
             // Threads append one at a time so their lines don't interleave. Messages logged while
             // logging is off are dropped.
             logMutex.WaitOne();
-            if (logEnabeld)
+            if (logEnabled)
             {
                 string strDateTime = String.Format("{0:HH:mm:ss,fff}", DateTime.Now);
 
@@ -82,10 +82,10 @@ namespace Bravibex.IO
         public void StartLogging()
         {
             // A second start while already logging keeps the buffer and start time.
-            if (logEnabeld == false)
+            if (logEnabled == false)
             {
                 logStringBuilder.Length = 0;
-                logEnabeld = true;
+                logEnabled = true;
                 logStartTime = DateTime.Now;
                 this.Log("**************** Start logging ****************", LogInfo.Info);
             }
@@ -103,7 +103,7 @@ namespace Bravibex.IO
             {
                 // Saves only when logging is on, something was logged and saving was asked for. The
                 // duration and stop banner are appended first, so they end the file.
-                if (logStringBuilder.Length > 0 && logEnabeld && save)
+                if (logStringBuilder.Length > 0 && logEnabled && save)
                 {
                     logTimeSpan = DateTime.Now - logStartTime;
                     // "F" gives two decimals, e.g. 12.3456 becomes "12.35".
@@ -118,7 +118,7 @@ namespace Bravibex.IO
                 }
                 // Logging is always turned off and the buffer emptied here, whether or not the log was
                 // saved.
-                logEnabeld = false;
+                logEnabled = false;
                 logStringBuilder.Length = 0;
             }
             finally

@@ -70,9 +70,9 @@ namespace Bravibex.Security
 				}
             }
 		}
-		private void SetAutoRefresh(bool enabel)
+		private void SetAutoRefresh(bool enable)
 		{
-			if (enabel)
+			if (enable)
 			{
 				_timer.Elapsed += Timer_AutoRefresh;
 				if (_tokens.ExpiresIn > _minRefreshIntervall)

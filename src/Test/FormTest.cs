@@ -32,7 +32,7 @@ namespace Bravibex.Test
 		/// <summary>
 		/// Lädt programmspezifische Ressourcen wie Bilder und Texte
 		/// </summary>
-		private void InitializeContstants()
+		private void InitializeConstants()
 		{
 			Text = ResourceCollection.GetHeadline();
 			Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
@@ -191,7 +191,7 @@ namespace Bravibex.Test
 		/// <summary>
 		/// Festlegung der Framegrösse und Lage der Steuerelemente vor der Initialisierung des Steuerelements
 		/// </summary>
-		private void FormCalibration_Load(object sender, EventArgs e)
+		private void FormTest_Load(object sender, EventArgs e)
 		{
 			// These fixed pixel sizes and positions overwrite the designer resource layout.
 			// AutoScaleMode is None, so they are not scaled.
@@ -230,7 +230,7 @@ namespace Bravibex.Test
 
 			try
 			{
-				InitializeContstants();
+				InitializeConstants();
 				DoubleBuffered = true;
 				// Handlers are attached before _test.Init() so any event it raises already reaches
 				// the controls.
@@ -252,7 +252,7 @@ namespace Bravibex.Test
 		/// Beenden der Anwendung 
 		/// Programm führt bereits ein Eventabmeldung aus, wenn Programm wohl noch läuft
 		/// </summary>
-		private void FormCalibration_Closing(object sender, EventArgs e)
+		private void FormTest_Closing(object sender, EventArgs e)
 		{
 			// The test is stopped before the handlers are detached, so no later event reaches
 			// controls that are being closed.
@@ -638,8 +638,8 @@ namespace Bravibex.Test
 			this.MainMenuStrip = this.menuStripSteps;
 			this.Name = "FormTest";
 			this.TransparencyKey = System.Drawing.Color.Fuchsia;
-			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FormCalibration_Closing);
-			this.Load += new System.EventHandler(this.FormCalibration_Load);
+			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FormTest_Closing);
+			this.Load += new System.EventHandler(this.FormTest_Load);
 			((System.ComponentModel.ISupportInitialize)(this.trafficLight)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.companyLogo)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.pictureTextService)).EndInit();

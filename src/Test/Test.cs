@@ -75,7 +75,7 @@ namespace Bravibex.Test
             
         }
 
-        private TestStep GetFirstSelcectedStep() 
+        private TestStep GetFirstSelectedStep() 
         {
             foreach(TestStep t in Steps)
             {
@@ -136,7 +136,7 @@ namespace Bravibex.Test
         private void NextStep()
         {
             if (_currentTestStep == null)
-                _currentTestStep = GetFirstSelcectedStep();
+                _currentTestStep = GetFirstSelectedStep();
             else
             {
                 var index = Steps.IndexOf(_currentTestStep) + 1;
@@ -157,7 +157,7 @@ namespace Bravibex.Test
         private void LastStep()
         {
             if (_currentTestStep == null)
-                _currentTestStep = GetFirstSelcectedStep();
+                _currentTestStep = GetFirstSelectedStep();
             else 
             {
                 var index = Steps.IndexOf(_currentTestStep);
@@ -229,13 +229,13 @@ namespace Bravibex.Test
             {
                 ButtonChangeText(TestButton.StartStop, Bravibex.Properties.BasicResource.Str_Stop);
                 _testTokenSource = new CancellationTokenSource();
-                var cancelTokem = _testTokenSource.Token;
+                var cancellationToken = _testTokenSource.Token;
                 // The token is copied into a local so the running step keeps its own token even
                 // after a later Start replaces the source. The continuation restores Forward, Back
                 // and the Start text however the step ends, including on a fault or a
                 // cancellation. A fault fails the step with its message as the result; no screen
                 // update is raised here, since Stop may be holding the UI thread.
-                _testTask = Task.Run(()=> { _currentTestStep.Test(this, cancelTokem); }).ContinueWith(t =>
+                _testTask = Task.Run(()=> { _currentTestStep.Test(this, cancellationToken); }).ContinueWith(t =>
                 {
                     if (t.IsFaulted)
                     {
@@ -271,7 +271,7 @@ namespace Bravibex.Test
 
         public void Init() 
         {
-            _currentTestStep = GetFirstSelcectedStep();
+            _currentTestStep = GetFirstSelectedStep();
             Update();
         }
 

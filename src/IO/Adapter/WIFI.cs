@@ -55,7 +55,7 @@ namespace Bravibex.IO.Adapter
         private const int DOT11_SSID_MAX_LENGTH = 32;
         private const int WLAN_MAX_PHY_TYPE_NUMBER = 8;
         private const int WLAN_MAX_NAME_LENGTH = 256;
-        private const int WLAN_MAX_PPOFILE_NAME_LENGTH = 511;
+        private const int WLAN_MAX_PROFILE_NAME_LENGTH = 511;
         // The operation completed successfully
         public const int ERROR_SUCCESS = 0;
         // The handle is invalid
@@ -1162,11 +1162,11 @@ namespace Bravibex.IO.Adapter
                 Network = new WLAN_AVAILABLE_NETWORK[dwNumberofItems];
                 for (int i = 0; i < dwNumberofItems; i++)
                 {
-                    int xSize = Marshal.SizeOf(typeof(WLAN_AVAILABLE_NETWORK));
+                    int entrySize = Marshal.SizeOf(typeof(WLAN_AVAILABLE_NETWORK));
                     // Entries follow the same 8-byte header as the interface list; the managed
                     // stride is taken from Marshal.SizeOf of the struct, so the entries only line
                     // up while this struct's marshalled layout matches the native one.
-                    IntPtr pWlanData = new IntPtr(pList.ToInt64() + ((i * xSize) + 8));
+                    IntPtr pWlanData = new IntPtr(pList.ToInt64() + ((i * entrySize) + 8));
                     WLAN_AVAILABLE_NETWORK wlanData = new WLAN_AVAILABLE_NETWORK();
                     wlanData = (WLAN_AVAILABLE_NETWORK)Marshal.PtrToStructure(pWlanData, typeof(WLAN_AVAILABLE_NETWORK));
                     Network[i] = wlanData;
@@ -1188,10 +1188,10 @@ namespace Bravibex.IO.Adapter
                 ProfileInfo = new WLAN_PROFILE_INFO[dwNumberofItems];
                 for (int i = 0; i < dwNumberofItems; i++)
                 {
-                    int xSize = Marshal.SizeOf(typeof(WLAN_PROFILE_INFO));
+                    int entrySize = Marshal.SizeOf(typeof(WLAN_PROFILE_INFO));
                     // Same 8-byte header offset; each entry holds a 256-character Unicode name
                     // plus a 4-byte flag field.
-                    IntPtr pWlanData = new IntPtr(pList.ToInt64() + ((i * xSize) + 8));
+                    IntPtr pWlanData = new IntPtr(pList.ToInt64() + ((i * entrySize) + 8));
                     WLAN_PROFILE_INFO wlanData = new WLAN_PROFILE_INFO();
                     wlanData = (WLAN_PROFILE_INFO)Marshal.PtrToStructure(pWlanData, typeof(WLAN_PROFILE_INFO));
                     ProfileInfo[i] = wlanData;
@@ -1206,7 +1206,7 @@ namespace Bravibex.IO.Adapter
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct WLAN_AVAILABLE_NETWORK
         {
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = WLAN_MAX_PPOFILE_NAME_LENGTH)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = WLAN_MAX_PROFILE_NAME_LENGTH)]
             public byte[] strProfileName;
             public DOT11_SSID dot11Ssid;   // station SSID
             [MarshalAs(UnmanagedType.U4)]
