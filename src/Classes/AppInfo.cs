@@ -361,7 +361,7 @@ namespace Bravibex.Classes
 
             _progress.Progressline = BasicResource.Str_Download + "\r\n" + setupFile;
 
-            String setupVersion = setupFile.Substring(setupFile.LastIndexOf('_') + 1).Replace(_setupExtension, ""); ;
+            String setupVersion = setupFile.Substring(setupFile.LastIndexOf('_') + 1).Replace(_setupExtension, "");
 
             String question = String.Format(BasicResource.Str_NewVersionAvailiable, Application.ProductName, setupVersion);
             question = String.Format(question + "\n{0} {1}?", BasicResource.Str_Download, BasicResource.Str_Software);

@@ -8,7 +8,7 @@ using System.Net;
 namespace Bravibex.Data
 {
 	/// <summary>
-	/// Class for connecting to Amazon DynamoDataBase
+	/// Class for connecting to Amazon DynamoDB
 	/// </summary>
 	public class DynamoDataBase
 	{

@@ -260,7 +260,7 @@ namespace Bravibex.Forms
         {
             // The ID box is a DropDownList, so Text is the selected item: a four-digit ID such as
             // "0042", or the add-new entry, which matches no contact.
-            Contact contact = contacts.Find(x => x.ID.ToString("0000") == (string) comboBoxContactID.Text);
+            Contact contact = contacts.Find(x => x.ID.ToString("0000") == comboBoxContactID.Text);
 
             if (contact != null)
             {
@@ -288,7 +288,7 @@ namespace Bravibex.Forms
         {
             // Only the contact selected in the ID box receives the edited fields; if none matches,
             // nothing is saved.
-            var selectedContact = contacts.Find(x => x.ID.ToString("0000") == (string) comboBoxContactID.Text);
+            var selectedContact = contacts.Find(x => x.ID.ToString("0000") == comboBoxContactID.Text);
 
             if (selectedContact != null)
             {

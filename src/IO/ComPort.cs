@@ -32,8 +32,6 @@ namespace Bravibex.IO
         }
 
 
-        private const string    device = "";
-
         protected int           baudRate;
 
         protected SerialPort    serialPort;
@@ -579,10 +577,9 @@ namespace Bravibex.IO
                 AvailableSerialDevices = searcher.Get();
             }
 
-            string key = "Name";
             foreach (var obj in AvailableSerialDevices)
             {
-                string name = (string)obj.GetPropertyValue(key);
+                string name = (string)obj.GetPropertyValue("Name");
                 // An empty searchDevice matches every serial device.
                 if (name.Contains(searchDevice))
                 {

@@ -270,7 +270,6 @@ namespace Bravibex.IO
             List<string> retList = new List<string>();
             string query = "SELECT * FROM Win32_PnPEntity WHERE Caption like '%(COM%'";
             string port;
-            string device = "Name";
 
             ManagementObjectCollection devices;
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
@@ -278,7 +277,7 @@ namespace Bravibex.IO
 
             foreach (ManagementBaseObject queryObj in devices)
             {
-                string deviceName = (string)queryObj.GetPropertyValue(device);
+                string deviceName = (string)queryObj.GetPropertyValue("Name");
 
                 if (deviceName.Contains(searchDevice))
                 {
@@ -369,12 +368,7 @@ namespace Bravibex.IO
                         string dataReceived = inputReceived.Remove(index);
                         inputReceived = inputReceived.Remove(0, index + "\r\n".Length);
 
-                        string pattern = "\\e\\[(\\d+;)*(\\d+)?[ABCDHJKfmsu]";
-                        string replacement = "";
-
-                        Regex regex = new Regex(pattern);
-
-                        string str = regex.Replace(dataReceived, replacement);
+                        string str = Regex.Replace(dataReceived, "\\e\\[(\\d+;)*(\\d+)?[ABCDHJKfmsu]", "");
                         string[] retList = str.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                         for (int i = 0; i < retList.Count(); i++)

@@ -231,7 +231,7 @@ namespace Bravibex.Security
 			{
 				try
 				{
-					return TokenToIdpToken(JsonConvert.DeserializeObject<Token>(resp.Content.ToString()), client);
+					return TokenToIdpToken(JsonConvert.DeserializeObject<Token>(resp.Content), client);
 				}
 				catch
 				{
@@ -250,13 +250,11 @@ namespace Bravibex.Security
 			{
 				try
 				{
-					string text = response.Content.ToString();
+					string text = response.Content;
 					text = text.Remove(0, text.IndexOf("__RequestVerificationToken"));
 					text = text.Remove(text.IndexOf("form"));
 					text = text.Remove(text.Length - 6);
-					string result = text.Remove(0, text.LastIndexOf("\"") + 1);
-
-					return result;
+					return text.Remove(0, text.LastIndexOf("\"") + 1);
 				}
 				catch
 				{
@@ -290,12 +288,10 @@ namespace Bravibex.Security
 			{
 				try
 				{
-					string result = response.Content.ToString();
+					string result = response.Content;
 					result = result.Remove(0, result.IndexOf("value"));
 					result = result.Remove(0, 7);
-					string code = result.Remove(result.IndexOf("/") - 2);
-
-					return code;
+					return result.Remove(result.IndexOf("/") - 2);
 				}
 				catch
 				{
@@ -319,7 +315,7 @@ namespace Bravibex.Security
 			{
 				try
 				{
-					return TokenToIdpToken(JsonConvert.DeserializeObject<Token>(resp.Content.ToString()), client);
+					return TokenToIdpToken(JsonConvert.DeserializeObject<Token>(resp.Content), client);
 				}
 				catch(Exception)
 				{

@@ -68,7 +68,7 @@ namespace Bravibex.Security
         {
             get
             {
-                return (ExpiresIn == 0 ? true : false);
+                return ExpiresIn == 0;
             }
         }
 
@@ -135,9 +135,7 @@ namespace Bravibex.Security
                     string[] tokenParts = AccessToken.Split('.');
                     if (tokenParts.Length == 3)
                     {
-                        var tokenSignature = tokenParts[2]; // Segment3
-
-                        return tokenSignature;
+                        return tokenParts[2]; // Segment3
                     }
                     else
                     {
@@ -171,7 +169,7 @@ namespace Bravibex.Security
                         client.Authenticator = null;
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
-                            parsed = JsonConvert.DeserializeObject<dynamic>(response.Content.ToString());
+                            parsed = JsonConvert.DeserializeObject<dynamic>(response.Content);
                             return (bool)parsed.GetValue("active");
                         }
                     }

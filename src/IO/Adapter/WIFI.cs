@@ -368,13 +368,11 @@ namespace Bravibex.IO.Adapter
         /// </summary>
         private static void RegisterNotification(IntPtr clientHandle, UInt32 notificationSource, WLAN_NOTIFICATION_CALLBACK callback)
         {
-            WLAN_NOTIFICATION_CALLBACK wlanNotificationCallback = callback;
-
             WlanRegisterNotification(
                 clientHandle,
                 notificationSource,
                 false, 
-                wlanNotificationCallback,
+                callback,
                 IntPtr.Zero,
                 IntPtr.Zero,
                 0);
@@ -1141,9 +1139,7 @@ namespace Bravibex.IO.Adapter
                     // so entry i sits at 8 + i * size; with a 532-byte entry, entry 2 starts at 8
                     // + 1064 = 1072.
                     IntPtr pWsData = new IntPtr(pList.ToInt64() + ((i * wlanInterfaceInfoSize) + 8));
-                    WLAN_INTERFACE_INFO wsInfo = new WLAN_INTERFACE_INFO();
-                    wsInfo = (WLAN_INTERFACE_INFO)Marshal.PtrToStructure(pWsData, typeof(WLAN_INTERFACE_INFO));
-                    InterfaceInfo[i] = wsInfo;
+                    InterfaceInfo[i] = (WLAN_INTERFACE_INFO)Marshal.PtrToStructure(pWsData, typeof(WLAN_INTERFACE_INFO));
                 }
             }
         }
@@ -1167,9 +1163,7 @@ namespace Bravibex.IO.Adapter
                     // stride is taken from Marshal.SizeOf of the struct, so the entries only line
                     // up while this struct's marshalled layout matches the native one.
                     IntPtr pWlanData = new IntPtr(pList.ToInt64() + ((i * entrySize) + 8));
-                    WLAN_AVAILABLE_NETWORK wlanData = new WLAN_AVAILABLE_NETWORK();
-                    wlanData = (WLAN_AVAILABLE_NETWORK)Marshal.PtrToStructure(pWlanData, typeof(WLAN_AVAILABLE_NETWORK));
-                    Network[i] = wlanData;
+                    Network[i] = (WLAN_AVAILABLE_NETWORK)Marshal.PtrToStructure(pWlanData, typeof(WLAN_AVAILABLE_NETWORK));
                 }
             }
         }
@@ -1192,9 +1186,7 @@ namespace Bravibex.IO.Adapter
                     // Same 8-byte header offset; each entry holds a 256-character Unicode name
                     // plus a 4-byte flag field.
                     IntPtr pWlanData = new IntPtr(pList.ToInt64() + ((i * entrySize) + 8));
-                    WLAN_PROFILE_INFO wlanData = new WLAN_PROFILE_INFO();
-                    wlanData = (WLAN_PROFILE_INFO)Marshal.PtrToStructure(pWlanData, typeof(WLAN_PROFILE_INFO));
-                    ProfileInfo[i] = wlanData;
+                    ProfileInfo[i] = (WLAN_PROFILE_INFO)Marshal.PtrToStructure(pWlanData, typeof(WLAN_PROFILE_INFO));
                 }
             }
         }
@@ -1260,7 +1252,7 @@ namespace Bravibex.IO.Adapter
             /// steps through entries by Marshal.SizeOf.
             /// </summary>
             public Guid InterfaceGuid;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = WLAN_MAX_NAME_LENGTH)]
             public string strInterfaceDescription;
             [MarshalAs(UnmanagedType.U4)]
             public WLAN_INTERFACE_STATE isState;
@@ -1298,7 +1290,7 @@ namespace Bravibex.IO.Adapter
             /// <summary>
             /// A fixed 256-character Unicode buffer; longer names are cut off when marshalled.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = WLAN_MAX_NAME_LENGTH)]
             public string strProfileName; // 512 Bytes long [MAX_PATH]
             [MarshalAs(UnmanagedType.U4)]
             public int dwflags;
